@@ -3,6 +3,12 @@ using Microsoft.Win32;
 
 namespace Hyperion.OnlineSetup;
 
+// The folder Detect found, if any, and the version of its Hyperion.exe.
+internal sealed record InstallationDetection(string? InstallDirectory, string? LocalVersion)
+{
+	public bool IsInstalled => InstallDirectory is not null;
+}
+
 static class InstallationLocator
 {
 	private const string AppRegistryPath = @"SOFTWARE\DALDADEX MUSIC\HyperION";
