@@ -11,7 +11,6 @@ internal static class ManifestValidator
         Require(PackageArchitectureExtensions.TryParse(manifest.Architecture, out var found) && found == architecture, $"Architecture '{manifest.Architecture}' is not {architecture}.");
         Require(InstallationLocator.ParseVersion(manifest.Application.FileVersion) is not null, $"File version '{manifest.Application.FileVersion}' is not a version.");
         Require(manifest.Files.Count > 0, "No files are listed.");
-        // Paths stay inside the install folder and are unique ignoring case.
         var paths = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
         foreach (var file in manifest.Files)
         {

@@ -12,6 +12,7 @@ public sealed class InstallationServiceTests
         var executable = Path.Combine(folder, "Hyperion.exe");
         var progress = new Progress<SetupProgress>();
         await service.InstallAsync(manifest, folder, SetupMode.Install, progress, default);
+        Assert.Empty((await service.ScanAsync(manifest, folder, progress, default)).RequiredFiles);
         // A missing file and one of the same size with other bytes are required.
         File.Delete(Path.Combine(folder, "data/settings.txt"));
         File.WriteAllText(executable, File.ReadAllText(executable).ToUpperInvariant());
@@ -20,7 +21,7 @@ public sealed class InstallationServiceTests
         Assert.Equal((manifest.Files.Count, manifest.Files.Sum(file => file.Size)), (scan.RequiredFiles.Count, scan.RequiredBytes));
         await service.InstallAsync(manifest, folder, SetupMode.Repair, progress, default);
         Assert.Empty((await service.ScanAsync(manifest, folder, progress, default)).RequiredFiles);
-        // A download that does not match the manifest leaves the target and no other file.
+        // A mismatched download leaves the target and no other file.
         File.WriteAllText(executable, "old");
         var tampered = manifest with { Files = [manifest.Files[0] with { Sha256 = new string('0', 64) }] };
         await Assert.ThrowsAsync<InvalidDataException>(() => service.InstallAsync(tampered, folder, SetupMode.Update, progress, default));
