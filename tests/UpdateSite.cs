@@ -22,7 +22,7 @@ internal sealed class UpdateSite : IDisposable
             while (true)
             {
                 var context = await listener.GetContextAsync();
-                var path = "../../../../stubs/updates" + context.Request.Url.AbsolutePath;
+                var path = AppDomain.CurrentDomain.BaseDirectory + "/../../../../stubs/updates" + context.Request.Url.AbsolutePath;
                 context.Response.StatusCode = File.Exists(path) ? 200 : 404;
                 context.Response.Close(File.Exists(path) ? File.ReadAllBytes(path) : [], true);
             }
