@@ -3,7 +3,7 @@ namespace Hyperion.OnlineSetup;
 internal static class Program
 {
     [STAThread]
-    private static async Task<int> Main(string[] args)
+    private static int Main(string[] args)
     {
         ApplicationConfiguration.Initialize();
         var options = InstallerOptions.Parse(args);
@@ -17,7 +17,7 @@ internal static class Program
                 // first.
                 var selectedArchitecture = options.RequestedArchitecture;
                 using var client = new ManifestClient(options.GetManifestUri(selectedArchitecture), selectedArchitecture);
-                var manifest = await client.LoadAsync(CancellationToken.None);
+                var manifest = client.LoadAsync(CancellationToken.None).GetAwaiter().GetResult();
                 ManifestValidator.Validate(manifest, selectedArchitecture);
                 if (options.ScanOnly)
                 {
@@ -33,7 +33,7 @@ internal static class Program
                         if (value.Percent % 10 == 0)
                             Console.WriteLine($"{value.Phase}: {value.Percent}%");
                     });
-                    var scan = await scanner.ScanAsync(manifest, detection.InstallDirectory!, progress, CancellationToken.None);
+                    var scan = scanner.ScanAsync(manifest, detection.InstallDirectory!, progress, CancellationToken.None).GetAwaiter().GetResult();
                     Console.WriteLine($"OK scan path={detection.InstallDirectory} local={detection.LocalVersion} remote={manifest.Application.FileVersion} requiredFiles={scan.RequiredFiles.Count} requiredBytes={scan.RequiredBytes}");
                 }
                 else
