@@ -25,7 +25,7 @@ internal sealed class InstallerOptions
     {
         // Environment variables are read first, so a matching switch later in the arguments
         // overrides them.
-        var genericX64 = Environment.GetEnvironmentVariable("HYPERION_MANIFEST_URL");
+        var genericUrl = Environment.GetEnvironmentVariable("HYPERION_MANIFEST_URL");
         var x64 = Environment.GetEnvironmentVariable("HYPERION_X64_MANIFEST_URL");
         var arm64 = Environment.GetEnvironmentVariable("HYPERION_ARM64_MANIFEST_URL");
         string? installDir = null;
@@ -46,7 +46,7 @@ internal sealed class InstallerOptions
                 // A value switch given as the last argument has nothing to read, so it matches no
                 // case and is skipped.
                 case "--manifest" when index + 1 < args.Length:
-                    genericX64 = args[++index];
+                    genericUrl = args[++index];
                     break;
                 case "--x64-manifest" when index + 1 < args.Length:
                     x64 = args[++index];
@@ -77,10 +77,10 @@ internal sealed class InstallerOptions
         }
         // The generic URL only fills per-architecture values that are still null. An empty
         // per-architecture variable blocks it, so that architecture gets the built-in default.
-        if (!string.IsNullOrWhiteSpace(genericX64))
+        if (!string.IsNullOrWhiteSpace(genericUrl))
         {
-            x64 ??= genericX64;
-            arm64 ??= genericX64;
+            x64 ??= genericUrl;
+            arm64 ??= genericUrl;
         }
         // A relative or malformed URL throws UriFormatException here.
         return new InstallerOptions
