@@ -25,7 +25,7 @@ internal sealed class ManifestClient(Uri manifestUri, PackageArchitecture archit
     public async Task DownloadAsync(string path, Stream destination, CancellationToken cancellationToken)
     {
         using var stream = await httpClient.GetStreamAsync(GetFileUri(path));
-        await stream.CopyToAsync(destination, 81920, cancellationToken);
+        await stream.CopyToAsync(destination, cancellationToken);
     }
 
     public void Dispose() => httpClient.Dispose();
